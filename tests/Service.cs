@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -88,6 +89,16 @@ namespace TelbeTra.Tests
         }
 
         /// <summary>
+        /// A sensor group in one line: its kind, title and each sensor's type, label, value and
+        /// unit.
+        /// </summary>
+        public static string Describe(JToken group)
+        {
+            return group["hardwaretype"] + " " + group["title"] + ": " + string.Join(", ",
+                group["sensors"].Select(s => s["sensortype"] + " " + s["label"] + " " + s["value"] + s["unit"]));
+        }
+
+        /// <summary>
         /// Sends the signal, as kill does, and gives what the service printed until it exited.
         /// </summary>
         public string Stop(string signal)
@@ -150,11 +161,11 @@ namespace TelbeTra.Tests
         }
 
         /// <summary>
-        /// The copy of a sample, named after the stand-in's folder.
+        /// The copy of a sample, given by its path under stubs/.
         /// </summary>
         public string File(string sample)
         {
-            return Path.Combine(Data, Path.GetDirectoryName(sample));
+            return Path.Combine(Data, sample.Replace('/', '_'));
         }
 
         public void Dispose()
