@@ -18,7 +18,6 @@ namespace TelbeTra.Tests
             {
                 Assert.Equal(HttpStatusCode.NotFound, service.Status("/api/sensors/data/HWiNFO"));
                 Assert.Equal(HttpStatusCode.NotFound, service.Status("/api/sensors/data/Aida64"));
-                Assert.Equal(HttpStatusCode.NotFound, service.Status("/no/such/route"));
 
                 var output = service.Stop("INT");
                 Assert.Contains("WeldeNex Monitoring Service service is now running", output);

@@ -74,6 +74,19 @@ namespace TelbeTra.Tests
         }
 
         [Fact]
+        public void SensorFileThatFailsToReadGivesNoDataUntilItReadsAgain()
+        {
+            var file = _sample.File("OpenHardwareMonitorLib/sensors.json");
+            var sample = File.ReadAllText(file);
+            File.WriteAllText(file, "[");
+            Thread.Sleep(300);
+            Assert.Empty(_service.Json("/api/sensors/data/OpenHardwareMonitor")["data"]);
+
+            File.WriteAllText(file, sample);
+            Assert.Equal(7, _service.Json("/api/sensors/data/OpenHardwareMonitor")["data"].Count());
+        }
+
+        [Fact]
         public void MetaGivesTheTypesAndEachMonitorsStatus()
         {
             var meta = _service.Json("/api/sensors/meta");

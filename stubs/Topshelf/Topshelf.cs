@@ -1,8 +1,8 @@
 // Stand-in for Topshelf and Topshelf.Linux, which no registry here serves: only the members that
 // Program.Main calls. HostFactory.Run does what Topshelf does when run from a console on Linux:
 // it starts the service and stops it on SIGINT (Ctrl+C) or SIGTERM. The recovery, account and
-// start-mode settings are for the Windows service manager, which this machine has not: they are
-// kept and go unused.
+// start-mode settings, and the description, are for the Windows service manager, which this
+// machine has not: they are accepted and go unused.
 using System;
 using Mono.Unix;
 using Mono.Unix.Native;
@@ -28,10 +28,6 @@ namespace Topshelf
         internal IService Instance { get; private set; }
         internal string ServiceName { get; private set; }
         internal string DisplayName { get; private set; }
-        internal string Description { get; private set; }
-        internal int? RestartDelayInMinutes { get; private set; }
-        internal bool LocalSystem { get; private set; }
-        internal bool AutomaticStart { get; private set; }
 
         public void UseLinuxIfAvailable()
         {
@@ -46,24 +42,19 @@ namespace Topshelf
 
         public void EnableServiceRecovery(Action<ServiceRecoveryConfigurator> configure)
         {
-            var recovery = new ServiceRecoveryConfigurator();
-            configure(recovery);
-            RestartDelayInMinutes = recovery.RestartDelayInMinutes;
+            configure(new ServiceRecoveryConfigurator());
         }
 
         public void RunAsLocalSystem()
         {
-            LocalSystem = true;
         }
 
         public void StartAutomatically()
         {
-            AutomaticStart = true;
         }
 
         public void SetDescription(string description)
         {
-            Description = description;
         }
 
         public void SetDisplayName(string displayName)
@@ -119,11 +110,8 @@ namespace Topshelf
 
     public class ServiceRecoveryConfigurator
     {
-        internal int? RestartDelayInMinutes { get; private set; }
-
         public void RestartService(int delayInMinutes)
         {
-            RestartDelayInMinutes = delayInMinutes;
         }
     }
 }
