@@ -227,12 +227,9 @@ namespace Nancy.Hosting.Self
             }
             catch (Exception e)
             {
-                result = new Response
-                {
-                    StatusCode = HttpStatusCode.InternalServerError,
-                    ContentType = "text/plain; charset=utf-8",
-                    Contents = StaticConfiguration.DisableErrorTraces ? (Action<Stream>) (s => { }) : new ResponseFormatter().AsText(e.ToString()).Contents
-                };
+                var error = StaticConfiguration.DisableErrorTraces ? new Response() : new ResponseFormatter().AsText(e.ToString());
+                error.StatusCode = HttpStatusCode.InternalServerError;
+                result = error;
             }
             try
             {
