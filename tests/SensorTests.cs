@@ -63,11 +63,13 @@ namespace TelbeTra.Tests
                 Thread.Sleep(300);
                 Assert.Equal(float.Parse(value), (float) CpuTemperature(monitor)["value"]);
             }
-            Assert.Equal(new[] {45f, 60f}, new[] {(float) CpuTemperature(monitor)["min"], (float) CpuTemperature(monitor)["max"]});
+            var before = CpuTemperature(monitor);
+            Assert.Equal(new[] {45f, 60f}, new[] {(float) before["min"], (float) before["max"]});
 
             Assert.Equal(HttpStatusCode.OK, _service.Send(HttpMethod.Put, "/api/sensors/reset").Item1);
             Thread.Sleep(300);
-            Assert.Equal(new[] {50f, 50f}, new[] {(float) CpuTemperature(monitor)["min"], (float) CpuTemperature(monitor)["max"]});
+            var after = CpuTemperature(monitor);
+            Assert.Equal(new[] {50f, 50f}, new[] {(float) after["min"], (float) after["max"]});
 
             File.WriteAllText(file, sample);
             Thread.Sleep(300);
