@@ -41,7 +41,7 @@ namespace TelbeTra
         {
             // Binding to localhost only keeps the API off other machines; clients must use port
             // 42001.
-            _nancyHost = new NancyHost(new Uri("http://localhost:42001"));
+            _nancyHost = new NancyHost(new HostConfiguration { RewriteLocalhost = false }, new Uri("http://localhost:42001"));
             _nancyHost.Start();
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -18,6 +19,13 @@ namespace TelbeTra.Tests
             {
                 Assert.Equal(HttpStatusCode.NotFound, service.Status("/api/sensors/data/HWiNFO"));
                 Assert.Equal(HttpStatusCode.NotFound, service.Status("/api/sensors/data/Aida64"));
+                // Without WMI there is no memory module, and the specs still answer.
+                Assert.Equal(0, (int) service.Json("/api/hardware/data")["memory"]["totalcapacity"]);
+                // Bound to localhost alone, so another address of this machine is refused.
+                using (var other = new HttpClient())
+                {
+                    Assert.Throws<AggregateException>(() => other.GetAsync("http://127.0.0.2:42001/").Result);
+                }
 
                 var output = service.Stop("INT");
                 Assert.Contains("WeldeNex Monitoring Service service is now running", output);

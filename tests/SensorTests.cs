@@ -37,6 +37,15 @@ namespace TelbeTra.Tests
                 data["data"].Select(Service.Describe));
             // Sub-hardware sensors join their parent's group, under the library's identifiers.
             Assert.Equal(new[] {subHardware + "/fan/0", subHardware + "/voltage/0"}, data["data"][4]["sensors"].Take(2).Select(s => (string) s["id"]));
+
+            // The sub-hardware is polled as well, so its readings follow the device.
+            var file = _sample.File(monitor + "Lib/sensors.json");
+            var sample = File.ReadAllText(file);
+            File.WriteAllText(file, sample.Replace("\"value\": 1150", "\"value\": 1400"));
+            Thread.Sleep(300);
+            Assert.Equal(1400f, (float) _service.Json("/api/sensors/data/" + monitor)["data"][4]["sensors"][0]["value"]);
+            File.WriteAllText(file, sample);
+            Thread.Sleep(300);
         }
 
         [Fact]

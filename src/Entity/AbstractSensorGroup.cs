@@ -31,9 +31,11 @@ namespace TelbeTra.Entity
             hashCode = hashCode * -1521134295 + HardwareType.GetHashCode();
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Title);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Id);
-            // Hashes the list by reference, so groups that are Equal can have different hash
-            // codes; fit for SequenceEqual but not for hashing collections.
-            hashCode = hashCode * -1521134295 + EqualityComparer<List<ISensor>>.Default.GetHashCode(Sensors);
+            // Hashes the sensors in order, as Equals compares them, so equal groups hash alike.
+            foreach (var sensor in Sensors)
+            {
+                hashCode = hashCode * -1521134295 + sensor.GetHashCode();
+            }
             return hashCode;
         }
     }

@@ -123,7 +123,7 @@ namespace TelbeTra.Monitor {
                 }).ToList();
             return new MemorySpecsGroup {
                 Count = items.Count(),
-                TotalCapacity = items.AsEnumerable().Select(m => m.Capacity).Aggregate((ulong?a, ulong? b) => {
+                TotalCapacity = items.AsEnumerable().Select(m => m.Capacity).Aggregate((ulong?) 0, (a, b) => {
                     // A single module with an unknown capacity makes the total null rather than a
                     // partial sum; for example 8589934592 + 8589934592 gives 17179869184, while
                     // 8589934592 + null gives null.
@@ -198,7 +198,7 @@ namespace TelbeTra.Monitor {
                 case 6: return "EDRAM";
                 case 7: return "VRAM";
                 case 8: return "SRAM";
-                case 9: return "ROM";
+                case 9: return "RAM";
                 case 10: return "ROM";
                 case 11: return "FLASH";
                 case 12: return "EEPROM";

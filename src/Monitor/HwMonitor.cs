@@ -226,8 +226,8 @@ namespace TelbeTra.Monitor {
     public static class HwMonitorProvider {
 
         /// <summary>
-        /// A plain Dictionary: writes happen only inside the synchronized GetOrCreateMonitor, but
-        /// Reset reads it without that lock.
+        /// A plain Dictionary: it is written inside the synchronized GetOrCreateMonitor and read
+        /// inside the synchronized Reset, so both hold the same lock.
         /// </summary>
         private static readonly Dictionary<MonitorType, IHwMonitor> Monitors = new Dictionary<MonitorType, IHwMonitor>();
         private static readonly SystemMonitor SystemMonitor = new SystemMonitor();
@@ -262,6 +262,7 @@ namespace TelbeTra.Monitor {
             return GetOrCreateMonitor(type);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Reset() {
             foreach (var monitor in Monitors.Values) {
                 monitor.Reset();

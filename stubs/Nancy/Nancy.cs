@@ -166,6 +166,15 @@ namespace Nancy.Responses.Negotiation
 
 namespace Nancy.Hosting.Self
 {
+    public class HostConfiguration
+    {
+        /// <summary>
+        /// On by default: a localhost address is then served at the wildcard host +, which
+        /// listens on every network interface.
+        /// </summary>
+        public bool RewriteLocalhost { get; set; } = true;
+    }
+
     /// <summary>
     /// Serves the modules of the loaded assemblies at the given URI's host and port, making one
     /// module for each request, after the application's bootstrapper has started once.
@@ -176,9 +185,10 @@ namespace Nancy.Hosting.Self
         private readonly List<Type> _modules;
         private readonly Type _bootstrapper;
 
-        public NancyHost(Uri baseUri)
+        public NancyHost(HostConfiguration configuration, Uri baseUri)
         {
-            _listener.Prefixes.Add(baseUri.GetLeftPart(UriPartial.Authority) + "/");
+            var rewrite = configuration.RewriteLocalhost && baseUri.Host == "localhost";
+            _listener.Prefixes.Add(rewrite ? baseUri.Scheme + "://+:" + baseUri.Port + "/" : baseUri.GetLeftPart(UriPartial.Authority) + "/");
             var types = AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a == typeof(NancyModule).Assembly || a.GetReferencedAssemblies().Any(n => n.Name == "Nancy"))
                 .SelectMany(a => a.GetTypes())

@@ -222,14 +222,15 @@ namespace OpenHardwareMonitor.Hardware
         public IHardware[] SubHardware { get; }
 
         /// <summary>
-        /// Reads the file again and takes the new values of this hardware and its sub-hardware; a
-        /// sensor the file no longer holds has no value.
+        /// Reads the file again and takes the new values of this hardware's own sensors; as in the
+        /// libraries, each sub-hardware is refreshed by its own Update. A sensor the file no longer
+        /// holds has no value.
         /// </summary>
         public void Update()
         {
             var values = SensorFile.AllSensors(SensorFile.Build(_file, SensorFile.Read(_file), ""))
                 .ToDictionary(s => s.Identifier, s => s.Value);
-            foreach (var sensor in SensorFile.AllSensors(new[] {this}))
+            foreach (Sensor sensor in Sensors)
             {
                 float? value;
                 values.TryGetValue(sensor.Identifier, out value);

@@ -112,7 +112,7 @@ namespace TelbeTra.Monitor.Libre
                 {
                     // Update must run before the sensors are read, otherwise Value, Min and Max
                     // hold the figures from the previous poll.
-                    hw.Update();
+                    UpdateHardware(hw);
                     ISensorGroup sg;
                     switch (hwPair.Key)
                     {
@@ -157,6 +157,21 @@ namespace TelbeTra.Monitor.Libre
                 }
             }
             return list;
+        }
+
+        /// <summary>
+        /// Update <paramref name="hardware"/> and all its <see cref="IHardware.SubHardware"/>, since
+        /// <see cref="IHardware.Update"/> refreshes only the sensors of the hardware it is called on
+        /// </summary>
+        /// <param name="hardware">The <see cref="IHardware"/> to update</param>
+        private void UpdateHardware(IHardware hardware)
+        {
+            hardware.Update();
+
+            foreach (var sub in hardware.SubHardware)
+            {
+                UpdateHardware(sub);
+            }
         }
 
         /// <summary>

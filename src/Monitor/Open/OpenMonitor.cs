@@ -113,7 +113,7 @@ namespace TelbeTra.Monitor.Open
                 {
                     // Update refreshes the values read below; skipping it would return the figures
                     // from the previous poll.
-                    hw.Update();
+                    UpdateHardware(hw);
                     ISensorGroup sg;
                     switch (hwPair.Key)
                     {
@@ -154,6 +154,21 @@ namespace TelbeTra.Monitor.Open
                 }
             }
             return list;
+        }
+
+        /// <summary>
+        /// Update <paramref name="hardware"/> and all its <see cref="IHardware.SubHardware"/>, since
+        /// <see cref="IHardware.Update"/> refreshes only the sensors of the hardware it is called on
+        /// </summary>
+        /// <param name="hardware">The <see cref="IHardware"/> to update</param>
+        private void UpdateHardware(IHardware hardware)
+        {
+            hardware.Update();
+
+            foreach (var sub in hardware.SubHardware)
+            {
+                UpdateHardware(sub);
+            }
         }
 
         /// <summary>
