@@ -21,7 +21,7 @@ namespace TelbeTra.Entity
             var group = obj as AbstractSensorGroup;
             return group != null && HardwareType == group.HardwareType &&
                    Title == group.Title && Id == group.Id && Sensors.SequenceEqual(
-                       ((AbstractSensorGroup) obj).Sensors,
+                       group.Sensors,
                        new SensorEqualityComparer());
         }
 

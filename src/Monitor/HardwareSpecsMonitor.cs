@@ -123,7 +123,7 @@ namespace TelbeTra.Monitor {
                 }).ToList();
             return new MemorySpecsGroup {
                 Count = items.Count(),
-                TotalCapacity = items.AsEnumerable().Select(m => m.Capacity).Aggregate((ulong?) 0, (a, b) => {
+                TotalCapacity = items.Select(m => m.Capacity).Aggregate((ulong?) 0, (a, b) => {
                     // A single module with an unknown capacity makes the total null rather than a
                     // partial sum; for example 8589934592 + 8589934592 gives 17179869184, while
                     // 8589934592 + null gives null.

@@ -163,21 +163,21 @@ namespace TelbeTra.Monitor {
     public class SystemMonitor {
 
         private const int CacheMillis = 5000;
-        private volatile TelbeTra.Entity.SysInfo.SysInfo _data;
+        private volatile SysInfo _data;
 
-        public TelbeTra.Entity.SysInfo.SysInfo GetSysInfo() {
+        public SysInfo GetSysInfo() {
             return GetDataCached();
         }
 
-        private TelbeTra.Entity.SysInfo.SysInfo GetDataCached() {
+        private SysInfo GetDataCached() {
             if (_data == null || _data.Timestamp.AddMilliseconds(CacheMillis) <= DateTime.UtcNow) {
                 _data = ReadData();
             }
             return _data;
         }
 
-        private TelbeTra.Entity.SysInfo.SysInfo ReadData() {
-            return new TelbeTra.Entity.SysInfo.SysInfo {
+        private SysInfo ReadData() {
+            return new SysInfo {
                 Timestamp = DateTime.UtcNow,
                 OS = GetOS(),
                 OSVersion = GetOSVersion(),

@@ -279,7 +279,7 @@ namespace TelbeTra.Monitor.Hwinfo
             // Groups whose titles have no "[#n]" tag share the empty key and are merged too.
             var merge = groups
                 .Where(g => g.HardwareType == type)
-                .GroupBy(p => _groupRegex.Match((p as ISensorGroup).Title).Value);
+                .GroupBy(p => _groupRegex.Match(p.Title).Value);
 
             // The counter runs on across all keys of one hardware type, so ids stay unique within
             // each merged group.
